@@ -186,10 +186,19 @@ namespace ImageEdit
                 SvgDocument svg;
                 try
                 {
-                   svg = SvgDocument.Open(imageFilePath_temp);
+                    if (Path.GetExtension(imageFilePath_temp) == ".svgz")
+                    {
+                        using (Stream gz = new System.IO.Compression.GZipStream(File.OpenRead(imageFilePath_temp), System.IO.Compression.CompressionMode.Decompress))
+                        {
+                            svg = SvgDocument.Open<SvgDocument>(gz);
+                        }
+                    }
+                    else
+                    {
+                        svg = SvgDocument.Open(imageFilePath_temp);
+                    }
 
                     MemoryStream MS = new MemoryStream();
-                    svg = SvgDocument.Open(imageFilePath_temp);
                     if (select_rotation == "90°" || select_rotation == "270°") { svg.Height = this.Size.Width; svg.Width = this.Size.Height; }
                     else { svg.Height = this.Size.Height; svg.Width = this.Size.Width; }
                     OLDheight = Convert.ToInt32(svg.OwnerDocument.ViewBox.Height);

@@ -151,7 +151,7 @@ namespace ImageEdit
 					using (var ms = new MemoryStream(b, imageLength, imageEoLength))
 					{
 						ms.Write(b, imageLength, imageEoLength);
-						this.canv.imageEo = Image.FromStream(ms, true);
+						this.canv.imageEo = System.Drawing.Image.FromStream(ms, true);
 						this.canv.imageEoToXml = true;
 					}
 				}
@@ -313,7 +313,7 @@ namespace ImageEdit
                     byte[] rgb = new byte[bytes];
 
                     System.Runtime.InteropServices.Marshal.Copy(ptr, rgb, 0, bytes);
-                    int pixelsize = (Image.GetPixelFormatSize(matrixData.PixelFormat) / 8);
+                    int pixelsize = (System.Drawing.Image.GetPixelFormatSize(matrixData.PixelFormat) / 8);
                     for (int row = 0; row < rows; row++)
                     {
                         int remember = matrixData.Stride * row;

@@ -113,6 +113,8 @@ namespace ImageEdit
                         {
                             if (System.IO.File.Exists(openFileDialog.FileName))
                             {
+                                (args.CurrentRegion as ImageRegion).GetCanvas().imageFileName = System.IO.Path.ChangeExtension((args.CurrentRegion as ImageRegion).GetCanvas().imageFileName, System.IO.Path.GetExtension(openFileDialog.FileName));
+                                (args.CurrentRegion as ImageRegion).GetCanvas().imageFilePath = System.IO.Path.ChangeExtension((args.CurrentRegion as ImageRegion).GetCanvas().imageFilePath, System.IO.Path.GetExtension(openFileDialog.FileName));
                                 System.IO.File.Copy(openFileDialog.FileName, (args.CurrentRegion as ImageRegion).GetCanvas().imageFilePath, true);
                                 (args.CurrentRegion as ImageRegion).GetCanvas().imageWasChanged = true;
                             }
