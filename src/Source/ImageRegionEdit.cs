@@ -52,7 +52,15 @@ namespace ImageEdit
 				}
 				this.canv.newRegion = false;
 			}
-			Process.Start(this.canv.imageFilePath);
+			try
+			{
+				Process.Start(this.canv.imageFilePath);
+			}
+			catch (System.ComponentModel.Win32Exception)
+			{
+				// Mono opens no document by itself: hand it to the desktop's opener.
+				Process.Start("xdg-open", "\"" + this.canv.imageFilePath + "\"");
+			}
 			this.canv.imageWasChanged = true;
 		}
 	}
