@@ -77,14 +77,13 @@ public class JobTests : IDisposable
                 foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
                 {
                     ticks[form] = ticks.TryGetValue(form, out int seenFor) ? seenFor + 1 : 1;
-                    if (ticks[form] % 10 != 2) continue;   // answered once it has settled, and again while it stays
+                    if (ticks[form] != 10) continue;   // answered after a second: Mono's file dialog must settle first
                     FieldInfo message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     FileDialog dialog = form.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as FileDialog;
-                    if (ticks[form] == 2) seen.Add(dialog != null ? dialog.Filter : (string)message.GetValue(form));
+                    seen.Add(dialog != null ? dialog.Filter : (string)message.GetValue(form));
                     if (dialog != null)
                         form.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
-                    Button button = form.Controls.OfType<Button>().First(b => b.Text == press);
-                    form.BeginInvoke((Action)button.PerformClick);
+                    form.BeginInvoke((Action)form.Controls.OfType<Button>().First(b => b.Text == press).PerformClick);
                 }
             };
             timer.Start();
