@@ -64,13 +64,12 @@ namespace ImageEditHost
             if (dialog.ShowDialog() == DialogResult.OK) then(dialog.FileName);
         }
 
-        private RegionView Add(RegionBase region, string argument)
+        private void Add(RegionBase region, string argument)
         {
             var view = new RegionView(this, region) { Argument = { Text = argument } };
             region.EvaluationRequested += (s, e) => evaluationRequested = true;
             sheet.Controls.Add(view);
             current = view;
-            return view;
         }
 
         public void Calculate()
@@ -119,7 +118,7 @@ namespace ImageEditHost
                         RegionBase region = plugin.CreateNew();
                         region.Terms = new[] { new Term(argument) };
                         region.FromXml(reader, new FileParsingContext());
-                        Add(region, argument).Refresh();
+                        Add(region, argument);
                     }
                 }
             }

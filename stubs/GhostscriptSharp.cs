@@ -7,7 +7,7 @@ using GhostscriptSharp.Settings;
 
 namespace GhostscriptSharp.Settings
 {
-    public enum GhostscriptDevices { png16m, pngalpha, pnggray, jpeg }
+    public enum GhostscriptDevices { png16m }
 
     public class GhostscriptPages
     {

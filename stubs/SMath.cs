@@ -129,7 +129,7 @@ namespace SMath.Control
 {
     public delegate void ButtonAction(MenuButtonArgs args);
 
-    public enum MenuButtonBehavior { AlwaysEnabled, RegionRelated }
+    public enum MenuButtonBehavior { RegionRelated }
 
     public class MenuContext { }
 
