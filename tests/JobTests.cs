@@ -416,6 +416,14 @@ public class JobTests : IDisposable
         Assert.Equal(new Size(320, 240), Open("<region><image width=\"320\" height=\"240\" /></region>").GetCanvas().Size);
         Assert.Throws<XmlException>(() => Open(xml.Replace("lenght=\"", "lenght=\"-")));
         Assert.Throws<XmlException>(() => Open(xml.Replace("lenght=\"", "lenght=\"9")));
+
+        // A DXF gone by the time of saving: its shown picture still comes back.
+        File.WriteAllText(Path.Combine(dir, "a.dxf"), "0\nEOF");
+        Png("a.png", 20, 10);
+        ImageRegion cad = Calculate("\"a.dxf\"");
+        File.Delete(Path.Combine(dir, "a.dxf"));
+        Answer("OK", () => xml = Save(cad));
+        Assert.Equal(new Size(20, 10), Open(xml).GetCanvas().imageEo.Size);
     }
 
     [Fact]
@@ -427,6 +435,7 @@ public class JobTests : IDisposable
         Assert.NotEqual(region.GetCanvas().imageFilePath, copy.GetCanvas().imageFilePath);
         Assert.Equal(File.ReadAllBytes(region.GetCanvas().imageFilePath), File.ReadAllBytes(copy.GetCanvas().imageFilePath));
         Assert.Equal(region.Terms, copy.Terms);
+        Assert.False(File.Exists(((ImageRegion)Insert().Clone()).GetCanvas().imageFilePath));
     }
 
     [Fact]

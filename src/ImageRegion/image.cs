@@ -88,7 +88,7 @@ namespace ImageEdit
             isOld = region.isOld;
             option = region.option;
 
-            File.Copy(region.imageFilePath, imageFilePath, true);
+            if (File.Exists(region.imageFilePath)) { File.Copy(region.imageFilePath, imageFilePath, true); }
 
             Invalidate();
         }
@@ -204,7 +204,8 @@ namespace ImageEdit
                     OLDheight = Convert.ToInt32(svg.OwnerDocument.ViewBox.Height);
                     OLDwidht = Convert.ToInt32(svg.OwnerDocument.ViewBox.Width);
                     svg.Draw().Save(MS, ImageFormat.Png);
-                    imageEo = System.Drawing.Image.FromStream(MS);
+                    MS.Position = 0;
+                    imageEo = new Bitmap(System.Drawing.Image.FromStream(MS));
                     rotateImageEo(select_rotation);
                     MS.Flush();
                     MS.Dispose();
@@ -303,7 +304,7 @@ namespace ImageEdit
                             {
                                 using (var bmpTemp = new FileStream(imageFilePath_temp, FileMode.Open, FileAccess.Read))
                                 {
-                                    imageEo = System.Drawing.Image.FromStream(bmpTemp);
+                                    imageEo = new Bitmap(System.Drawing.Image.FromStream(bmpTemp));
                                     rotateImageEo(select_rotation);
                                 };
 

@@ -119,7 +119,7 @@ namespace ImageEdit
 				this.canv.select_rotation = reader.GetAttribute("select_rotation");
 
 				this.OptionInterpreter(this.canv.option);
-				if (imageLength > 0)
+				if (imageLength + imageEoLength > 0)
 				{
 					int total = imageLength + imageEoLength;
 					using (MemoryStream data = new MemoryStream())
@@ -151,7 +151,8 @@ namespace ImageEdit
 					using (var ms = new MemoryStream(b, imageLength, imageEoLength))
 					{
 						ms.Write(b, imageLength, imageEoLength);
-						this.canv.imageEo = System.Drawing.Image.FromStream(ms, true);
+						ms.Position = 0;
+						this.canv.imageEo = new Bitmap(System.Drawing.Image.FromStream(ms, true));
 						this.canv.imageEoToXml = true;
 					}
 				}
