@@ -67,7 +67,6 @@ namespace ImageEditHost
         private void Add(RegionBase region, string argument)
         {
             var view = new RegionView(this, region) { Argument = { Text = argument } };
-            region.EvaluationRequested += (s, e) => evaluationRequested = true;
             sheet.Controls.Add(view);
             current = view;
         }
@@ -117,6 +116,7 @@ namespace ImageEditHost
                         reader.ReadToDescendant(plugin.TagName);
                         RegionBase region = plugin.CreateNew();
                         region.Terms = new[] { new Term(argument) };
+                        region.EvaluationRequested += (s, e) => evaluationRequested = true;
                         region.FromXml(reader, new FileParsingContext());
                         Add(region, argument);
                     }
