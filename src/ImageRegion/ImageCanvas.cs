@@ -119,7 +119,7 @@ namespace ImageEdit
             if (newHeight > base.Size.Height)
             {
                 newHeight = base.Size.Height;
-                k = (double)(newHeight / (double)img.Height);
+                k = newHeight / img.Height;
                 newWidth = k * img.Width;
             }
 

@@ -130,7 +130,7 @@ namespace ImageEdit
 							int read;
 							while ((read = reader.ReadBase64(buffer, 0, buffer.Length)) > 0)
 							{
-								int keep = (int)Math.Min((long)read, total - data.Length);
+								int keep = (int)Math.Min(read, total - data.Length);
 								data.Write(buffer, 0, keep);
 							}
 						} while (reader.Name == "imagefile");
