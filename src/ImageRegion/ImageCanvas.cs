@@ -124,9 +124,7 @@ namespace ImageEdit
             }
 
             System.Drawing.Image newImg= new Bitmap((int)newWidth, (int)newHeight);
-            Graphics g = Graphics.FromImage(newImg);
-
-            using (g)
+            using (Graphics g = Graphics.FromImage(newImg))
             {
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 g.DrawImage(img, new Rectangle(0, 0, (int)newWidth, (int)newHeight));
@@ -286,9 +284,7 @@ namespace ImageEdit
                             GhostscriptSharp.GhostscriptWrapper.GenerateOutput(imageFilePath_temp, imageFilePath_temp + ".png", settings);
                             using (Stream bmpStream = System.IO.File.Open(imageFilePath_temp + ".png", System.IO.FileMode.Open))
                             {
-                                System.Drawing.Image image = System.Drawing.Image.FromStream(bmpStream);
-                                Bitmap imageBuf = new Bitmap(image);
-                                imageEo = imageBuf;
+                                imageEo = new Bitmap(System.Drawing.Image.FromStream(bmpStream));
                                 rotateImageEo(select_rotation);
                             }
 

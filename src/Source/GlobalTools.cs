@@ -21,8 +21,7 @@ namespace ImageEdit
             {
                 using (StreamReader sr = new StreamReader(Path.Combine(GlobalTools.workingFolder, name)))
                 {
-                    String data = sr.ReadToEnd();
-                    return data;
+                    return sr.ReadToEnd();
                 }
             }
             catch (Exception )

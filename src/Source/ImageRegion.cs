@@ -176,16 +176,13 @@ namespace ImageEdit
 			String[] contains = new String[1];
 			contains[0] = "";
 			int iterator = 0;
-			int lengths = optionString.Length;
-			int separations = 0;
 			int section = 0;
 			int i = 0;
-			for (; i < lengths && iterator < contains.Length; i++)
+			for (; i < optionString.Length && iterator < contains.Length; i++)
 			{
 				if (optionString[i] == ';')
 				{
-					separations = i;
-					contains[iterator] = optionString.Substring(section, separations - section);
+					contains[iterator] = optionString.Substring(section, i - section);
 					iterator++;
 					section = i + 1;
 				}
@@ -270,9 +267,7 @@ namespace ImageEdit
 
 
                                 string msgtext = "Create new file at:" + "\n\r" + newFileName;
-                                DialogResult result ;
-                                result = MessageBox.Show(msgtext, Application.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
-                                if (result == DialogResult.OK)
+                                if (MessageBox.Show(msgtext, Application.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.OK)
                                 {
                                     try
                                     {
