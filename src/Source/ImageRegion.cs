@@ -312,11 +312,11 @@ namespace ImageEdit
                     int pixelsize = (System.Drawing.Image.GetPixelFormatSize(matrixData.PixelFormat) / 8);
                     for (int row = 0; row < rows; row++)
                     {
-                        int remember = matrixData.Stride * row;
+                        int rowOffset = matrixData.Stride * row;
                         for (int column = 0; column < columns; column++)
                         {
                             byte val = (byte)(matrix.unit[row, column].obj.ToDouble());
-                            int pos = remember + column * pixelsize;
+                            int pos = rowOffset + column * pixelsize;
                             rgb[pos++] = val;
                             rgb[pos++] = val;
                             rgb[pos] = val;
